@@ -1351,7 +1351,7 @@ public class AppManager : MonoBehaviour, IAudioProcessor {
 			yield return new WaitForEndOfFrame();
 		}
 
-		UIManager.instance.UploadFinished();
+		UIManager.instance.UploadFinished(true);
 	}
 
 	public void SendAnalyticsData(AnalyticsEvent type) {
