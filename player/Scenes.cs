@@ -143,8 +143,11 @@ namespace Player {
             var record = panels[3];
             ui.recordingPanel = record.gameObject.AddComponent<RecordingPanel>();
             ui.recordingAnim = record.gameObject.AddComponent<Animator>();
-            ui.videoDropdown = Make<TMP_Dropdown>("Camera", record);
-            ui.audioDropDown = Make<TMP_Dropdown>("Microphone", record);
+            // The picker shows while the recording animator has Dropdown and not Done.
+            var picker = Make("Picker", record, false);
+            ui.recordingAnim.onChanged = (anim, parameter) => picker.SetActive(anim.GetBool("Dropdown") && !anim.GetBool("Done"));
+            ui.videoDropdown = Make<TMP_Dropdown>("Camera", picker.transform);
+            ui.audioDropDown = Make<TMP_Dropdown>("Microphone", picker.transform);
             ui.defaultVidIcon = new Sprite();
             ui.defaultAudioIcon = new Sprite();
             ui.selfieCamAnim = Make<Animator>("SelfieCam", record);
@@ -159,7 +162,7 @@ namespace Player {
                 ui.recordingPanel.CountdownStarted();
                 Engine.After(3f, ui.recordingPanel.RecordingStart);
             });
-            Button("Done", record, next);
+            Button("Done", picker.transform, next);
 
             app.userVideo = Make<VideoPlayer>("UserVideo", panels[4]);
             app.userVideo.targetTexture = Target();
@@ -173,6 +176,7 @@ namespace Player {
             Button("Skip", panels[6], skip);
             ui.generoTabGroup = Tabs("Gender", panels[7], new[] { "Masculino", "Feminino" }, null);
             ui.idadeField = Field("Age", panels[7], next);
+            ui.idadeField.numberOfCharsVerification = 1;
             Button("Next", panels[7], next);
             Button("Skip", panels[7], skip);
 
