@@ -192,6 +192,7 @@ namespace Player {
             bar.regionLabel = Text("Region", bar.transform);
             bar.percentLabel = Text("Percent", bar.transform);
             bar.barFill = Make<Image>("Fill", bar.transform);
+            bar.barFill.fillAmount = 0;
             Engine.MakePrefab(bar.gameObject);
             statsScreen.prefab = bar;
 
@@ -213,11 +214,11 @@ namespace Player {
             var saveTriggers = saveAnim.AddComponent<SaveAnimTriggers>();
             Text("Text", saveAnim.transform, "Guardado!");
             app.saveAnim = saveAnim;
-            // The save animation plays for a second, then its event calls AnimEnded.
+            // The save animation plays for three seconds, then its event calls AnimEnded.
             Button("Save", final, () => {
                 app.ShareScreenshotBtnPressed();
                 saveAnim.SetActive(true);
-                Engine.After(1f, saveTriggers.AnimEnded);
+                Engine.After(3f, saveTriggers.AnimEnded);
             });
             Button("Review", final, ui.ReviewUserVideoBtnPressed);
             Button("Restart", final, ui.RestartAppBtnPressed);
@@ -242,6 +243,14 @@ namespace Player {
             ui.interactableToastPositiveBtnText = Text("YesText", dialog.transform);
             ui.interactableToastBtnNegative = Button("No", dialog.transform, () => { });
             ui.interactableToastNegativeBtnText = Text("NoText", dialog.transform);
+            // Stands for the dialog's animator: one button, or two with MultiAction.
+            ui.interactableToastAnim.onChanged = (anim, parameter) => {
+                bool multi = anim.GetBool("MultiAction");
+                ui.interactableToastBtn.gameObject.SetActive(!multi);
+                ui.interactableToastBtnText.gameObject.SetActive(!multi);
+                foreach (var part in new Component[] { ui.interactableToastBtnPositive, ui.interactableToastPositiveBtnText, ui.interactableToastBtnNegative, ui.interactableToastNegativeBtnText })
+                    part.gameObject.SetActive(multi);
+            };
         }
 
         // The districts as StatsScreen lists them.

@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine's player loop (no Unity API): simulated time, the frame runner
 // that the start and the tests share, the lifecycle calls found by name, coroutines, timers and
 // scenes registered by name. Task continuations of the stand-ins run on the thread pool through
-// Scheduler; each frame waits for them, so that a run is repeatable.
+// Scheduler, one at a time between frames; each frame waits for them, so that a run is repeatable.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -273,7 +273,7 @@ namespace StandIn {
                 Interlocked.Increment(ref pending);
                 ThreadPool.UnsafeQueueUserWorkItem(_ => {
                     try {
-                        TryExecuteTask(task);
+                        lock (Sync) TryExecuteTask(task);
                     } finally {
                         Interlocked.Decrement(ref pending);
                     }
