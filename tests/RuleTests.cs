@@ -103,11 +103,13 @@ public class RuleTests {
             b.Do(Booth.Take.Append("wait 10").ToArray());
             Assert.EndsWith("festival_half1.mp4", Booth.App.videoPlayer.url);
             Assert.Equal((2, 2), (Booth.App.musicHalf, PlayerPrefs.GetInt("musicHalf")));
-            File.Delete(Path.Combine(b.Data, "festival_half2.mp4"));
             b.Do("type Email ana@example.com", "click SendEmail", "click Restart");
             Assert.EndsWith(",ana@example.com", File.ReadAllLines(Path.Combine(b.Data, "user_data.csv")).Last());
+            b.Do(Booth.Take.Append("wait 10").Append("click Restart").ToArray());
+            Assert.EndsWith("festival_half2.mp4", Booth.App.videoPlayer.url);
+            File.Delete(Path.Combine(b.Data, "festival_half1.mp4"));
             b.Do(Booth.Take);
-            Assert.EndsWith("festival_half1.mp4", Booth.App.videoPlayer.url);
+            Assert.EndsWith("festival_half2.mp4", Booth.App.videoPlayer.url);
         }
     }
 
