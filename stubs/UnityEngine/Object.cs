@@ -38,10 +38,6 @@ namespace UnityEngine {
             return base.GetHashCode();
         }
 
-        public override string ToString() {
-            return name + " (" + GetType().Name + ")";
-        }
-
         public static void Destroy(Object obj) {
             if (obj == null)
                 return;
@@ -192,12 +188,12 @@ namespace UnityEngine {
             return default(T);
         }
 
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) {
+        public T[] GetComponentsInChildren<T>() {
             var list = new List<T>();
-            if (activeInHierarchy || includeInactive) {
+            if (activeInHierarchy) {
                 list.AddRange(components.OfType<T>());
                 foreach (var child in transform.children)
-                    list.AddRange(child.gameObject.GetComponentsInChildren<T>(includeInactive));
+                    list.AddRange(child.gameObject.GetComponentsInChildren<T>());
             }
             return list.ToArray();
         }

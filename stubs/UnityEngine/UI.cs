@@ -2,7 +2,6 @@
 // UnityEngine.EventSystems, UnityEngine.Android and UnityEngine.Networking: plain components that
 // hold what the scripts set; the start reads them and raises their events.
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine.Events;
 
 namespace UnityEngine {
@@ -46,10 +45,7 @@ namespace UnityEngine.UI {
     public class AspectRatioFitter : MonoBehaviour {
         public enum AspectMode {
             None,
-            WidthControlsHeight,
-            HeightControlsWidth,
-            FitInParent,
-            EnvelopeParent
+            HeightControlsWidth = 2
         }
 
         public AspectMode aspectMode;
