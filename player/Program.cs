@@ -100,10 +100,8 @@ namespace Player {
                     if (field == null) {
                         said = "no field " + words.ElementAtOrDefault(1) + " here";
                     } else if (words[0] == "type") {
-                        Engine.Do(() => {
-                            field.onSelect.Invoke(field.text);
-                            field.text = string.Join(" ", words.Skip(2));
-                        });
+                        Engine.Do(() => field.onSelect.Invoke(field.text));
+                        Engine.Do(() => field.text = string.Join(" ", words.Skip(2)));
                     } else {
                         Engine.Do(() => {
                             field.onSubmit.Invoke(field.text);
