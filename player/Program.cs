@@ -129,7 +129,7 @@ namespace Player {
                     return Show();
                 case "help":
                     return "commands: click NAME [X] | type NAME TEXT | submit NAME | pick NAME INDEX | wait SECONDS | network on|off | show | quit\n"
-                        + "names here: " + string.Join(", ", Active().Where(Actionable).Select(Label));
+                        + "names here: " + NamesHere();
                 default:
                     said = "unknown command " + words[0] + " (help lists them)";
                     break;
@@ -186,14 +186,20 @@ namespace Player {
         }
 
         // NAME, or NAME#K for the K-th of several objects of that name.
-        static string Label(GameObject go) {
-            var same = Active().Where(o => o.name == go.name && Actionable(o)).ToList();
+        static string Label(GameObject go, List<GameObject> active) {
+            var same = active.Where(o => o.name == go.name && Actionable(o)).ToList();
             return same.Count > 1 ? go.name + "#" + same.IndexOf(go) : go.name;
         }
 
+        static string NamesHere() {
+            var active = Active();
+            return string.Join(", ", active.Where(Actionable).Select(go => Label(go, active)));
+        }
+
         static GameObject FindObject(string name) {
-            var actionable = Active().Where(Actionable).ToList();
-            return actionable.FirstOrDefault(o => o.name == name) ?? actionable.FirstOrDefault(o => Label(o) == name);
+            var active = Active();
+            var actionable = active.Where(Actionable).ToList();
+            return actionable.FirstOrDefault(o => o.name == name) ?? actionable.FirstOrDefault(o => Label(o, active) == name);
         }
 
         static T Find<T>(string name) where T : Component {
@@ -210,16 +216,17 @@ namespace Player {
                 return "loading " + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
             text.AppendLine($"== {ui.appCurrentArea} | screen {ui.currentState} | {app.appState} | t={Time.time:0.0}s");
             var buttons = new List<string>();
-            foreach (var go in Active()) {
+            var active = Active();
+            foreach (var go in active) {
                 var tab = go.GetComponent<TabButton>();
                 if (tab != null) {
-                    buttons.Add(Label(go) + (tab.isSelected ? "*" : ""));
+                    buttons.Add(Label(go, active) + (tab.isSelected ? "*" : ""));
                     continue;
                 }
                 if (go.transform.parent != null && go.transform.parent.gameObject.GetComponent<TabButton>() != null)
                     continue;
                 if (Actionable(go) && go.GetComponent<TMP_InputField>() == null && go.GetComponent<TMP_Dropdown>() == null)
-                    buttons.Add(Label(go) + (go.GetComponent<Button>()?.interactable == false ? " (off)" : ""));
+                    buttons.Add(Label(go, active) + (go.GetComponent<Button>()?.interactable == false ? " (off)" : ""));
                 foreach (var c in go.components) {
                     switch (c) {
                         case TMP_Text t when !string.IsNullOrEmpty(t.text) && t.alpha > 0f:
