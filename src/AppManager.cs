@@ -1449,6 +1449,7 @@ public class AppManager : MonoBehaviour, IAudioProcessor {
 
 		// reset the rest
 		hasSavedScreenshotToHDD = false;
+		screenShots.Clear();
 
 	}
 
