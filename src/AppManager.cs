@@ -826,7 +826,7 @@ public class AppManager : MonoBehaviour, IAudioProcessor {
 
 
 		// Start audio capture
-		audioDevice = AudioDevice.Devices[selectedMicIndex];
+		audioDevice = AudioDevice.Devices[Array.IndexOf(GetMicSources(), selectedMic)];
 		audioDevice.StartRecording(sampleRate, channelCount, this);
 
 		startingRecordingRoutine = null;

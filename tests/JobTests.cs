@@ -48,13 +48,17 @@ public class JobTests {
     public void PickerFillsTheDropdownsAndSavesThePick() {
         var b = new Booth();
         using (b) {
-            b.Seed(Path.Combine(b.Data, "PlayerPrefs.json"), "{\"video\":2,\"audio\":0}");
+            b.Seed(Path.Combine(b.Data, "PlayerPrefs.json"), "{\"video\":2,\"audio\":3}");
             b.Start("--cameras", "2", "--mics", "2").Do("click Start", "click Next", "click Next", "click Next");
             Assert.Equal(new[] { "Camera 1", "Camera 2" }, Booth.UI.videoDropdown.options.Select(o => o.text));
             b.Do("pick Camera 1");
             Assert.Equal(1, Booth.App.selectedCameraIndex);
             Assert.Equal(1, PlayerPrefs.GetInt("video"));
             Assert.True(Booth.App.cameraPreview.isCameraPlaying);
+            // The saved microphone is gone and none was picked: the take records with the first one.
+            b.Do("click Done", "click Record", "wait 25");
+            Assert.Equal(Screen.REVIEW, Booth.UI.currentState);
+            Assert.True(File.Exists(Booth.App.originalPath));
         }
     }
 
