@@ -536,9 +536,9 @@ public class UIManager : MonoBehaviour {
     }
 
     /// <summary>
-    /// Deletes the current take, drops the last entry from the comma-separated "videoPaths"
-    /// preference, then restarts. For example, "a,b,c" becomes "a,b", and a single entry becomes
-    /// empty. This assumes the current take was saved last.
+    /// Deletes the current take, drops the last entry from the comma-separated "videoPaths" and
+    /// "thumbnailPaths" preferences, then restarts. For example, "a,b,c" becomes "a,b", and a
+    /// single entry becomes empty. This assumes the current take was saved last.
     /// </summary>
     void ConfirmBackToInstructions() {
         AppManager.instance.StopUserVideo();
@@ -556,6 +556,8 @@ public class UIManager : MonoBehaviour {
             }
         }
         PlayerPrefs.SetString("videoPaths", pathKey);
+        string thumbKey = PlayerPrefs.GetString("thumbnailPaths", "");
+        PlayerPrefs.SetString("thumbnailPaths", thumbKey.Substring(0, Math.Max(0, thumbKey.LastIndexOf(','))));
 
         AppManager.instance.recordingsPath = null;
         AppManager.instance.originalPath = null;

@@ -84,6 +84,8 @@ public class JobTests {
             Assert.False(File.Exists(take));
             Assert.Equal("", PlayerPrefs.GetString("videoPaths", "x"));
             Assert.Equal(UIManager.AppState.INTRO, Booth.UI.appCurrentArea);
+            b.Do(Booth.Take);
+            Assert.Equal(Path.GetFileName(PlayerPrefs.GetString("videoPaths", "")) + ".png", PlayerPrefs.GetString("thumbnailPaths", ""));
         }
     }
 
