@@ -108,7 +108,10 @@ namespace Player {
             ui.introAreaObj = (RectTransform)intro.transform;
             ui.introScreenAnim = intro.AddComponent<Animator>();
             ui.warningLabel = Text("Warning", intro.transform);
-            Button("Start", intro.transform, () => ui.NextButtonPressed(false));
+            var start = Button("Start", intro.transform, () => ui.NextButtonPressed(false)).gameObject;
+            // The intro animation reveals Start once the animator has Ready.
+            start.SetActive(false);
+            ui.introScreenAnim.onChanged = (anim, parameter) => start.SetActive(anim.GetBool("Ready"));
             var link = Text("Link", intro.transform, "Ao participar aceita os <link=\"https://example.com/termos\">termos e condições</link>.");
             link.gameObject.AddComponent<OpenHyperlinks>().text = link;
             ui.polaroidScrollAnim = Make<Animator>("Gallery", intro.transform);

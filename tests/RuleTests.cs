@@ -16,6 +16,7 @@ public class RuleTests {
             b.Start().Do("click Karaoke");
             Assert.Equal(AppManager.AppState.CAMPAIGN_ENDED, Booth.App.appState);
             Assert.Equal("Esta campanha já terminou.", Booth.UI.warningLabel.text);
+            Assert.StartsWith("no Start here", b.Do("click Start"));
             Assert.Equal(UIManager.AppState.INTRO, Booth.UI.appCurrentArea);
         }
     }
@@ -26,8 +27,11 @@ public class RuleTests {
             b.Do("wait 5");
             Assert.Equal(AppManager.AppState.WAITING_FOR_INTERNET, Booth.App.appState);
             Assert.Equal("É necessário ligação à internet para participar.", Booth.UI.warningLabel.text);
+            Assert.StartsWith("no Start here", b.Do("click Start"));
             b.Do("network on");
             Assert.Equal(AppManager.AppState.READY, Booth.App.appState);
+            b.Do("click Start");
+            Assert.Equal(Screen.INTRO, Booth.UI.currentState);
         }
     }
 
