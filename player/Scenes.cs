@@ -224,7 +224,7 @@ namespace Player {
                 Engine.After(3f, saveTriggers.AnimEnded);
             });
             Button("Review", final, ui.ReviewUserVideoBtnPressed);
-            Button("Restart", final, ui.RestartAppBtnPressed);
+            Button("Restart", final, app.RestartApp);
             ui.quitBtn = (RectTransform)Button("Quit", final, ui.QuitAppBtnPressed).transform;
 
             var toast = Make("Toast", c);

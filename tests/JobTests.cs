@@ -113,7 +113,7 @@ public class JobTests {
     }
 
     [Fact]
-    public void FinalScreenSavesTheScreenshotAndOpensItsFolder() {
+    public void FinalScreenSavesTheScreenshotAndOpensItsFolderThenRestarts() {
         using (var b = new Booth().Start()) {
             b.Do(Booth.Take.Concat(Booth.Form).Append("click SendEmail").Append("click Save").ToArray());
             var png = Path.Combine(b.Data, "screenshots", Path.GetFileName(Booth.App.originalPath) + ".png");
@@ -121,6 +121,12 @@ public class JobTests {
             Assert.True(saved.LoadImage(File.ReadAllBytes(png)));
             Assert.Equal(1280, saved.width);
             Assert.Equal("file://" + b.Data + "/screenshots", Application.openedURLs.Last());
+            b.Do("click Restart", "wait 3");
+            Assert.Equal(UIManager.AppState.INTRO, Booth.UI.appCurrentArea);
+            var rui = Booth.Form.Select(c => c.Replace("Ana", "Rui").Replace("ana@", "rui@").Replace("Lisboa", "Faro"));
+            b.Do(Booth.Take.Concat(rui).Append("click SendEmail").ToArray());
+            var users = JsonDocument.Parse(b.Database).RootElement.GetProperty("users").EnumerateObject().Select(u => u.Value);
+            Assert.Equal(new[] { "Ana Lisboa ana@example.com", "Rui Faro rui@example.com" }, users.Select(u => string.Join(" ", new[] { "userName", "userRegion", "userEmail" }.Select(k => u.GetProperty(k).GetString()))));
         }
     }
 
