@@ -242,7 +242,7 @@ namespace Player {
                             text.AppendLine($"  {go.name} fill {image.fillAmount:0.00}");
                             break;
                         case RawImage raw when raw.texture != null:
-                            text.AppendLine($"  {go.name} shows {raw.texture.width}x{raw.texture.height}");
+                            text.AppendLine($"  {go.name} shows {(raw.texture is WebCamTexture cam ? cam.deviceName + " " : "")}{raw.texture.width}x{raw.texture.height}");
                             break;
                         case VideoPlayer video when video.isPlaying:
                             text.AppendLine($"  {go.name} playing frame {video.frame}/{video.frameCount}");

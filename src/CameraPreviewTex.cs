@@ -75,8 +75,8 @@ public class CameraPreviewTex : MonoBehaviour
             return;
         }
 
-        // The texture object is kept, so the next start reuses it with the device and size it was
-        // created with.
+        // The texture object is kept, so the next start reuses it with the size it was created with,
+        // unless another camera has been chosen.
         cameraTexture.Stop();
 
         for (int i = 0; i < rawImages.Length; ++i)
@@ -160,7 +160,7 @@ public class CameraPreviewTex : MonoBehaviour
             camName = AppManager.instance.selectedCamera;
         }
 
-        if(cameraTexture == null)
+        if(cameraTexture == null || cameraTexture.deviceName != camName)
         {
             cameraTexture = new WebCamTexture(camName, texWidth, texHeight);
         }

@@ -52,6 +52,7 @@ public class JobTests {
             b.Start("--cameras", "2", "--mics", "2").Do("click Start", "click Next", "click Next", "click Next");
             Assert.Equal(new[] { "Camera 1", "Camera 2" }, Booth.UI.videoDropdown.options.Select(o => o.text));
             b.Do("pick Camera 1");
+            Assert.Equal("Camera 2", Booth.App.cameraPreview.cameraTexture.deviceName);
             Assert.Equal(1, Booth.App.selectedCameraIndex);
             Assert.Equal(1, PlayerPrefs.GetInt("video"));
             Assert.True(Booth.App.cameraPreview.isCameraPlaying);

@@ -136,6 +136,10 @@ namespace UnityEngine {
             h = requestedHeight;
         }
 
+        public string deviceName {
+            get { return name; }
+        }
+
         public override int width {
             get { return isPlaying ? w : 16; }
         }
