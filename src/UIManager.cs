@@ -759,8 +759,8 @@ public class UIManager : MonoBehaviour {
     /// </summary>
     public void ShowInteractalbeToast(string message, string title, string subtitle, string btnText, UnityAction callback) {
         interactableToastAnim.SetBool("MultiAction", false);
-        // AddListener keeps existing listeners, so every callback added to this button stays
-        // attached.
+        // Earlier listeners are removed first, so a press runs only this dialog's callback.
+        interactableToastBtn.onClick.RemoveAllListeners();
         interactableToastBtn.onClick.AddListener(callback);
         interactableToastBtn.onClick.AddListener(delegate () {
             HideInteractableToast();
@@ -784,6 +784,8 @@ public class UIManager : MonoBehaviour {
     /// </summary>
     public void ShowInteractalbeToast(string message, string title, string subtitle, string positiveBtnText, string negativeBtnText, UnityAction callbackPositiveButton, UnityAction callbackNegativeBtn) {
         interactableToastAnim.SetBool("MultiAction", true);
+        interactableToastBtnNegative.onClick.RemoveAllListeners();
+        interactableToastBtnPositive.onClick.RemoveAllListeners();
         interactableToastNegativeBtnText.text = negativeBtnText;
         if (callbackNegativeBtn != null) {
             interactableToastBtnNegative.onClick.AddListener(callbackNegativeBtn);

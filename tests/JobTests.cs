@@ -168,11 +168,15 @@ public class JobTests {
             Assert.Equal(0f, ui.toastPanel.alpha);
 
             string pressed = "";
-            Engine.Do(() => ui.ShowInteractalbeToast("m", "t", "s", "OK", () => pressed += "ok"));
-            b.Do("click Ok");
+            for (int i = 0; i < 2; i++) {
+                Engine.Do(() => ui.ShowInteractalbeToast("m", "t", "s", "OK", () => pressed += "ok"));
+                b.Do("click Ok");
+            }
             Engine.Do(() => ui.ShowInteractalbeToast("m", "t", "s", "Sim", "Não", () => pressed += "yes", () => pressed += "no"));
             b.Do("click No");
-            Assert.Equal("okno", pressed);
+            Engine.Do(() => ui.ShowInteractalbeToast("m", "t", "s", "Sim", "Não", () => pressed += "yes", () => pressed += "no"));
+            b.Do("click Yes");
+            Assert.Equal("okoknoyes", pressed);
             Assert.Equal(0f, ui.interactableToastPanel.alpha);
 
             Engine.Do(() => ui.ShowDebugText("debug", new Color(1, 0, 0), 0.5f));
