@@ -249,6 +249,7 @@ public class AppManager : MonoBehaviour, IAudioProcessor {
 			switch (appState) {
 				case AppState.WAITING_FOR_INTERNET:
 					if (Application.internetReachability != NetworkReachability.NotReachable) {
+						appState = AppState.INITIATING_SERVER;
 						InitFirebase();
 					}
 					break;
@@ -263,12 +264,13 @@ public class AppManager : MonoBehaviour, IAudioProcessor {
 					  .GetValueAsync().ContinueWith(statusTask => {
 						  if (statusTask.IsFaulted) {
 							  Debug.Log($"Error fetching appLive status: {statusTask.Exception}");
+							  appState = AppState.USER_AUTH_FAILED;
 						  }else if (statusTask.IsCompleted) {
 							  DataSnapshot snapshot = statusTask.Result;
 
-							  // This expects the node to hold a JSON true or false. Any other
-							  // value makes Boolean.Parse throw inside the continuation.
-							  bool isActive = Boolean.Parse(snapshot.GetRawJsonValue());
+							  // This expects the node to hold a JSON true or false. A missing node
+							  // or any other value counts as false.
+							  Boolean.TryParse(snapshot.GetRawJsonValue(), out bool isActive);
 							  Debug.Log($"isAppLive result: {snapshot.Value} | bool: {isActive}");
 
 							  if (isActive) {
@@ -1064,6 +1066,7 @@ public class AppManager : MonoBehaviour, IAudioProcessor {
 			} else {
 				Debug.LogError(String.Format(
 				  "Could not resolve all Firebase dependencies: {0}", dependencyStatus));
+				appState = AppState.USER_AUTH_FAILED;
 				// Firebase Unity SDK is not safe to use here.
 			}
 		});

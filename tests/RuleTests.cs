@@ -19,6 +19,12 @@ public class RuleTests {
             Assert.StartsWith("no Start here", b.Do("click Start"));
             Assert.Equal(UIManager.AppState.INTRO, Booth.UI.appCurrentArea);
         }
+        var missing = new Booth();
+        using (missing) {
+            missing.Seed(Path.Combine(missing.Firebase, "database.json"), "{}");
+            missing.Start().Do("wait 3");
+            Assert.Equal(AppManager.AppState.CAMPAIGN_ENDED, Booth.App.appState);
+        }
     }
 
     [Fact]
