@@ -389,16 +389,16 @@ public class AppManager : MonoBehaviour, IAudioProcessor {
 
 		// save path string
 		var paths = PlayerPrefs.GetString("videoPaths", "");
-		if (paths.Length > 5)
+		if (paths.Length > 5 && !string.IsNullOrEmpty(originalPath))
 			paths += ",";
 
-		// An empty originalPath adds nothing, but the comma above may still have been appended.
+		// An empty originalPath adds nothing, not even the comma.
 		if (!string.IsNullOrEmpty(originalPath))
 			paths += originalPath;
 		PlayerPrefs.SetString("videoPaths", paths);
 
 		var thumbs = PlayerPrefs.GetString("thumbnailPaths", "");
-		if (thumbs.Length > 5)
+		if (thumbs.Length > 5 && !string.IsNullOrEmpty(thumbnailPath))
 			thumbs += ",";
 
 		if (!string.IsNullOrEmpty(thumbnailPath))
@@ -1427,6 +1427,8 @@ public class AppManager : MonoBehaviour, IAudioProcessor {
 		hasUploadedUserData = false;
 		overrideShowPickers = false;
 		recordingsPath = null;
+		originalPath = null;
+		thumbnailPath = null;
 		fakeUploadTimer = 0;
 
 		// stopping player
@@ -1436,10 +1438,10 @@ public class AppManager : MonoBehaviour, IAudioProcessor {
 
 		StopRecording();
 
-		// This stops all coroutines, including the restart routine. restartRoutine is only cleared
-		// after the scene load.
+		// This stops all coroutines, including the restart routine, so its handle is cleared too.
 		StopAllCoroutines();
 		startingRecordingRoutine = null;
+		restartRoutine = null;
 		// stop everything that was going on
 
 		UIManager.instance.selfieCamAnim.SetBool("Recording", false);

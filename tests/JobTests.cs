@@ -122,6 +122,7 @@ public class JobTests {
             Assert.True(saved.LoadImage(File.ReadAllBytes(png)));
             Assert.Equal(1280, saved.width);
             Assert.Equal("file://" + b.Data + "/screenshots", Application.openedURLs.Last());
+            Engine.Do(Booth.App.RestartApp);
             b.Do("click Restart", "wait 3");
             Assert.Equal(UIManager.AppState.INTRO, Booth.UI.appCurrentArea);
             var rui = Booth.Form.Select(c => c.Replace("Ana", "Rui").Replace("ana@", "rui@").Replace("Lisboa", "Faro"));

@@ -117,6 +117,7 @@ public class RuleTests {
             Assert.EndsWith(",ana@example.com", File.ReadAllLines(Path.Combine(b.Data, "user_data.csv")).Last());
             b.Do(Booth.Take.Append("wait 10").Append("click Restart").ToArray());
             Assert.EndsWith("festival_half2.mp4", Booth.App.videoPlayer.url);
+            Assert.Equal(2, PlayerPrefs.GetString("videoPaths", "").Split(',').Length);
             var thumbnails = Directory.GetFiles(b.Data, "*.mp4.png").Select(f => System.Convert.ToBase64String(File.ReadAllBytes(f)));
             Assert.Equal(2, thumbnails.Distinct().Count());
             File.Delete(Path.Combine(b.Data, "festival_half1.mp4"));
