@@ -1126,26 +1126,24 @@ public class AppManager : MonoBehaviour, IAudioProcessor {
 			Debug.Log($"databaseRef: {databaseRef}");
 
 			// Firebase may first run this handler with a null value from the local cache, then run
-			// it again with the server value. The null branch only seeds a zeroed record and
-			// returns without counting this entry. If the node really is empty, this entry is not
-			// counted on that pass.
+			// it again with the server value. The null branch seeds a zeroed record, and this entry
+			// is then counted on it.
 			databaseRef.RunTransaction(mutableData => {
 				Dictionary<string, object> statsData = mutableData.Value as Dictionary<string, object>;
 				if (statsData == null) {
 					Debug.Log("Handling null case");
 					statsData = new Dictionary<string, object>();
-					statsData["entries"] = 0;
-					statsData["male"] = 0;
-					statsData["female"] = 0;
-					statsData["age1_18"] = 0; // [5-18]
-					statsData["age19_30"] = 0; // [19-30]
-					statsData["age31_45"] = 0; // [31-45]
-					statsData["age46_60"] = 0; // [46-60]
-					statsData["age61plus"] = 0; // 61+
+					statsData["entries"] = 0L;
+					statsData["male"] = 0L;
+					statsData["female"] = 0L;
+					statsData["age1_18"] = 0L; // [5-18]
+					statsData["age19_30"] = 0L; // [19-30]
+					statsData["age31_45"] = 0L; // [31-45]
+					statsData["age46_60"] = 0L; // [46-60]
+					statsData["age61plus"] = 0L; // 61+
 					mutableData.Value = statsData;
 
 					Debug.Log($"mutableData after null set: {mutableData.ChildrenCount}");
-					return TransactionResult.Success(mutableData);
 				} else {
 					Debug.Log("Trying cenas");
 				}

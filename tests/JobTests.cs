@@ -108,7 +108,7 @@ public class JobTests {
             var user = db.GetProperty("users").EnumerateObject().Single().Value;
             Assert.Equal("Lisboa", user.GetProperty("userRegion").GetString());
             Assert.True(File.Exists(new System.Uri(user.GetProperty("videoDownloadURL").GetString()).LocalPath));
-            Assert.Equal(0, db.GetProperty("regionData").GetProperty("Lisboa").GetProperty("entries").GetInt32());
+            Assert.Equal(1, db.GetProperty("regionData").GetProperty("Lisboa").GetProperty("entries").GetInt32());
             Assert.Equal("user_login\nuser_recorded_video\nuser_uploaded\n", File.ReadAllText(Path.Combine(b.Firebase, "analytics.log")));
         }
     }

@@ -93,7 +93,7 @@ public class RuleTests {
             }
             var beja = JsonDocument.Parse(b.Database).RootElement.GetProperty("regionData").GetProperty("Beja");
             var counts = new[] { "entries", "male", "female", "age1_18", "age19_30", "age31_45", "age46_60", "age61plus" }.Select(k => beja.GetProperty(k).GetInt64());
-            Assert.Equal(new long[] { 9, 2, 5, 1, 2, 2, 2, 1 }, counts);
+            Assert.Equal(new long[] { 10, 3, 5, 2, 2, 2, 2, 1 }, counts);
         }
     }
 
