@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using NatMic;
 using NatCorder;
 using NatCorder.Clocks;
@@ -1237,7 +1238,7 @@ public class AppManager : MonoBehaviour, IAudioProcessor {
 
 				Debug.Log($"STATS RETRIEVED OBJ: {allRegionsLiveStats}");
 			}
-		});
+		}, TaskScheduler.FromCurrentSynchronizationContext());
 	}
 
 	public List<string> GetAllRegionNames() {
@@ -1321,7 +1322,7 @@ public class AppManager : MonoBehaviour, IAudioProcessor {
 
 				UIManager.instance.UploadFinished(false);
 			}
-		});
+		}, TaskScheduler.FromCurrentSynchronizationContext());
 	}
 
 	IEnumerator WaitForUploadsAndUpdateCR() {

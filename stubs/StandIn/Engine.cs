@@ -2,6 +2,7 @@
 // that the start and the tests share, the lifecycle calls found by name, coroutines, timers and
 // scenes registered by name. Task continuations of the stand-ins run on the thread pool through
 // Scheduler, one at a time between frames; each frame waits for them, so that a run is repeatable.
+// The main thread's SynchronizationContext, as Unity's, runs what is posted to it in the next frame.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -16,6 +17,7 @@ namespace StandIn {
     public static class Engine {
         public static readonly object Sync = new object();
         public static readonly TaskScheduler Scheduler = new PoolScheduler();
+        static readonly MainThreadContext mainThread = new MainThreadContext();
         public static int Frame { get; private set; }
         public static event Action Tick;
 
@@ -51,6 +53,7 @@ namespace StandIn {
                 timers.Clear();
                 sceneBuilders.Clear();
                 Tick = null;
+                mainThread.Take();
                 SceneManager.ClearHandlers();
                 pendingLoad = null;
                 pendingScene = null;
@@ -77,9 +80,15 @@ namespace StandIn {
 
         /// <summary>Runs an action as the engine would on its main thread, then waits for the work it started.</summary>
         public static void Do(Action action) {
+            var context = SynchronizationContext.Current;
             lock (Sync) {
-                var task = new Task(() => Guard(action));
-                task.RunSynchronously(Scheduler);
+                SynchronizationContext.SetSynchronizationContext(mainThread);
+                try {
+                    var task = new Task(() => Guard(action));
+                    task.RunSynchronously(Scheduler);
+                } finally {
+                    SynchronizationContext.SetSynchronizationContext(context);
+                }
             }
             WaitIdle();
         }
@@ -127,6 +136,8 @@ namespace StandIn {
                 if (!c.done && c.Ready())
                     Resume(c);
             }
+            foreach (var (callback, state) in mainThread.Take())
+                Guard(() => callback(state));
             foreach (var t in timers.Where(t => t.at <= Time.time).ToArray()) {
                 timers.Remove(t);
                 Guard(t.action);
@@ -266,6 +277,22 @@ namespace StandIn {
             foreach (var root in roots.Except(before).ToArray())
                 HierarchyChanged(root);
             SceneManager.RaiseLoaded(new Scene { name = name });
+        }
+
+        sealed class MainThreadContext : SynchronizationContext {
+            readonly List<(SendOrPostCallback, object)> posted = new List<(SendOrPostCallback, object)>();
+
+            public override void Post(SendOrPostCallback callback, object state) {
+                lock (posted) posted.Add((callback, state));
+            }
+
+            internal (SendOrPostCallback, object)[] Take() {
+                lock (posted) {
+                    var all = posted.ToArray();
+                    posted.Clear();
+                    return all;
+                }
+            }
         }
 
         sealed class PoolScheduler : TaskScheduler {
