@@ -163,11 +163,11 @@ public class UIManager : MonoBehaviour {
                             }
                             currentPolaroidCount++;
                             GalleryPolaroid cell = null;
-                            // Cells are matched by saved-path index i, not by shown count, so
+                            // Cells are matched by shown count, not by saved-path index i, so
                             // earlier cells are reused and new ones are created only past the
                             // current list length.
-                            if (galleryCells.Count - 1 >= i) {
-                                cell = galleryCells[i];
+                            if (galleryCells.Count >= currentPolaroidCount) {
+                                cell = galleryCells[currentPolaroidCount - 1];
                             } else {
                                 cell = Instantiate(galleryPrefab, galleryContainer);
                                 galleryCells.Add(cell);
@@ -249,6 +249,10 @@ public class UIManager : MonoBehaviour {
             yield return new WaitForEndOfFrame();
         }
 
+        // The texture of an earlier load is released; the prefab's own texture is kept.
+        if (cell.img.texture != galleryPrefab.img.texture) {
+            Destroy(cell.img.texture);
+        }
         cell.img.texture = NatShare.GetThumbnail(vidPath, 5f);
     }
     /// <summary>
@@ -266,6 +270,10 @@ public class UIManager : MonoBehaviour {
         t.LoadImage(File.ReadAllBytes(thumbPath));
         t.Apply();
 
+        // The texture of an earlier load is released; the prefab's own texture is kept.
+        if (cell.img.texture != galleryPrefab.img.texture) {
+            Destroy(cell.img.texture);
+        }
         cell.img.texture = t;
     }
 

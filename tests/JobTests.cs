@@ -140,6 +140,10 @@ public class JobTests {
             b.Start().Do("click Polaroid(Clone)");
             Assert.True(Booth.UI.polaroidScrollAnim.GetBool("HasRecordings"));
             Assert.Equal("file://" + take, Application.openedURLs.Last());
+            var image = Booth.UI.galleryContainer.GetComponentsInChildren<GalleryPolaroid>().Single().img;
+            var first = image.texture;
+            b.Do("click Karaoke", "click Intro");
+            Assert.True(first == null && image.texture != null);
         }
     }
 
