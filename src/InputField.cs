@@ -91,7 +91,7 @@ public class InputField : MonoBehaviour
 
     public bool ValidateEmail()
     {
-        var regex = new System.Text.RegularExpressions.Regex(@"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,3})+)$");
+        var regex = new System.Text.RegularExpressions.Regex(@"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,})+)$");
         var match = regex.Match(tmpInput.text);
         return match.Success;
     }

@@ -345,7 +345,7 @@ public class UIManager : MonoBehaviour {
                 }
                 break;
             case 1:
-                if (AppManager.instance.appState == AppManager.AppState.READY) {
+                if (AppManager.instance.appState == AppManager.AppState.READY && appCurrentArea != AppState.KARAOKE) {
                     // Resets the flow so the karaoke area restarts at its first screen.
                     currentState = ScreenState.NONE;
                     AdvanceScreenIntro();

@@ -67,6 +67,8 @@ public class RuleTests {
             b.Do("click Skip", "type Email ana@example", "click SendEmail");
             Assert.Equal(("Email inválido.", Screen.FORM_EMAIL), (Booth.UI.toastText.text, Booth.UI.currentState));
             Assert.Null(Booth.App.userName);
+            b.Do("type Email ana@example.info", "click SendEmail");
+            Assert.Equal("ana@example.info", Booth.App.userEmail);
         }
     }
 
