@@ -14,7 +14,7 @@ public class StatBar : MonoBehaviour
     public Image barFill = null;
 
     public Animator anim = null;
-    public  void SetStart(bool active)
+    public  void SetStar(bool active)
     {
         StartCoroutine(WaitAndSetStarCR(active));
     }

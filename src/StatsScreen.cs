@@ -108,7 +108,7 @@ public class StatsScreen : MonoBehaviour
             for (int i = 0; i < regionBars.Count; i++)
             {
                 var region = allRegionNames[i];
-                regionBars[region].SetStart(i == maxValueIndex);
+                regionBars[region].SetStar(i == maxValueIndex);
             }
         }
     }
