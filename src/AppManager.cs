@@ -537,10 +537,10 @@ public class AppManager : MonoBehaviour, IAudioProcessor {
 		// Progress is measured as a fraction of the video's frames. Snapshots are taken at 1.5%,
 		// 2.5%, 3.5% and 4.5% of the clip. For a 3000-frame clip that is frames 45, 75, 105 and
 		// 135.
-		float elapsed = (float) videoPlayer.frame / (float) videoPlayer.frameCount;
+		float elapsed = (float) videoPlayer.frame / videoPlayer.frameCount;
 
 		while (elapsed < 0.015f) {
-			elapsed = (float) videoPlayer.frame / (float) videoPlayer.frameCount;
+			elapsed = (float) videoPlayer.frame / videoPlayer.frameCount;
 			yield return new WaitForEndOfFrame();
 		}
 
@@ -548,7 +548,7 @@ public class AppManager : MonoBehaviour, IAudioProcessor {
 
 		WebCamTexture camRenderTex = camRenderTexSource.texture as WebCamTexture;
 		Texture2D screenShotTex = new Texture2D(camRenderTex.width, camRenderTex.height, TextureFormat.RGB24, false);
-		screenShotTex.SetPixels32(((WebCamTexture) (camRenderTexSource.texture)).GetPixels32(), 0);
+		screenShotTex.SetPixels32(camRenderTex.GetPixels32(), 0);
 		screenShotTex.Apply();
 		// The rotation angle is read once, and the same angle is applied to all four snapshots.
 		// Each 90-degree step is one more quarter-turn. For example, 270 gives three turns.
@@ -566,13 +566,13 @@ public class AppManager : MonoBehaviour, IAudioProcessor {
 		Debug.Log("screenshot taken: 0");
 
 		while (elapsed < 0.025f) {
-			elapsed = (float) videoPlayer.frame / (float) videoPlayer.frameCount;
+			elapsed = (float) videoPlayer.frame / videoPlayer.frameCount;
 			yield return new WaitForEndOfFrame();
 		}
 
 		camRenderTex = camRenderTexSource.texture as WebCamTexture;
 		screenShotTex = new Texture2D(camRenderTex.width, camRenderTex.height, TextureFormat.RGB24, false);
-		screenShotTex.SetPixels32(((WebCamTexture) (camRenderTexSource.texture)).GetPixels32(), 0);
+		screenShotTex.SetPixels32(camRenderTex.GetPixels32(), 0);
 		screenShotTex.Apply();
 		if (angle > 0) {
 			if (angle >= 90)
@@ -587,13 +587,13 @@ public class AppManager : MonoBehaviour, IAudioProcessor {
 		Debug.Log("screenshot taken: 1");
 
 		while (elapsed < 0.035f) {
-			elapsed = (float) videoPlayer.frame / (float) videoPlayer.frameCount;
+			elapsed = (float) videoPlayer.frame / videoPlayer.frameCount;
 			yield return new WaitForEndOfFrame();
 		}
 
 		camRenderTex = camRenderTexSource.texture as WebCamTexture;
 		screenShotTex = new Texture2D(camRenderTex.width, camRenderTex.height, TextureFormat.RGB24, false);
-		screenShotTex.SetPixels32(((WebCamTexture) (camRenderTexSource.texture)).GetPixels32(), 0);
+		screenShotTex.SetPixels32(camRenderTex.GetPixels32(), 0);
 		screenShotTex.Apply();
 		if (angle > 0) {
 			if (angle >= 90)
@@ -608,13 +608,13 @@ public class AppManager : MonoBehaviour, IAudioProcessor {
 		Debug.Log("screenshot taken: 2");
 
 		while (elapsed < 0.045f) {
-			elapsed = (float) videoPlayer.frame / (float) videoPlayer.frameCount;
+			elapsed = (float) videoPlayer.frame / videoPlayer.frameCount;
 			yield return new WaitForEndOfFrame();
 		}
 
 		camRenderTex = camRenderTexSource.texture as WebCamTexture;
 		screenShotTex = new Texture2D(camRenderTex.width, camRenderTex.height, TextureFormat.RGB24, false);
-		screenShotTex.SetPixels32(((WebCamTexture) (camRenderTexSource.texture)).GetPixels32(), 0);
+		screenShotTex.SetPixels32(camRenderTex.GetPixels32(), 0);
 		screenShotTex.Apply();
 		if (angle > 0) {
 			if (angle >= 90)
@@ -900,8 +900,7 @@ public class AppManager : MonoBehaviour, IAudioProcessor {
 
 
 		// native windows path + fix on ios/android/macos
-		string str = path.Replace("/", @"\");
-		recordingsPath = str;
+		recordingsPath = path.Replace("/", @"\");
 
 		originalPath = path;
 
@@ -1025,8 +1024,7 @@ public class AppManager : MonoBehaviour, IAudioProcessor {
 		// Recording starts at once, but the 11-second cut is timed from when playback begins.
 		yield return new WaitUntil(() => userClipVideoPlayer.isPlaying);
 		// cut video short
-		WaitForSeconds waitForSeconds = new WaitForSeconds(11f);
-		yield return waitForSeconds;
+		yield return new WaitForSeconds(11f);
 
 		StopUserClipRecording();
 
@@ -1296,7 +1294,7 @@ public class AppManager : MonoBehaviour, IAudioProcessor {
 		var task = uploadRef.PutFileAsync(originalPath, newMetadata, new StorageProgress<UploadState>(state => {
 			// The callback reports bytes sent over total bytes. For example, 5 MB sent of 20 MB
 			// gives 0.25.
-			uploadProgress = (float) (state.BytesTransferred) / (float) (state.TotalByteCount);
+			uploadProgress = (float) state.BytesTransferred / state.TotalByteCount;
 		}), System.Threading.CancellationToken.None);
 
 		task.ContinueWith(resultTask => {

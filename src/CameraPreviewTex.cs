@@ -127,7 +127,7 @@ public class CameraPreviewTex : MonoBehaviour
             yield break;
         }
 
-        var camName = (string)null;
+        string camName = null;
         bool useFrontCam = true;
 
         switch (Application.platform)

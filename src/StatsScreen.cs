@@ -89,7 +89,7 @@ public class StatsScreen : MonoBehaviour
                         // The entry count is read as a long, then floored to an int.
                         int value = GetPercentageForRegion(allRegionNames[i], Mathf.FloorToInt((long)regionStats["entries"]));
 
-                        regionBar.barFill.fillAmount = (float)value / 100f;
+                        regionBar.barFill.fillAmount = value / 100f;
 
                         // Strictly greater, so on a tie the earlier region keeps the star; if no
                         // region has stats, maxValueIndex stays -1 and nothing is starred.
@@ -119,8 +119,7 @@ public class StatsScreen : MonoBehaviour
         Debug.Log("region " + region + " has: " + value);
         // This is entries per thousand inhabitants, clamped to 3..100, so 43,400 entries in Faro
         // fill the bar. A region missing from the totals throws.
-        int bars = Mathf.Clamp(Mathf.FloorToInt(((float)value) / totalPopulationByRegion[region] * 1000), 3, 100);
-        return Mathf.FloorToInt(bars);
+        return Mathf.Clamp(Mathf.FloorToInt(((float)value) / totalPopulationByRegion[region] * 1000), 3, 100);
     }
 
 }
